@@ -68,6 +68,8 @@ namespace Microsoft.Web.WebView2.WinForms
                     links.Add(new LinkLabel.Link(text.Length, label.Length, target.AbsoluteUri) { Name = Regex.IsMatch(a.Groups[1].Value, @"target\s*=\s*[""']?_blank", Options) ? "_blank" : "" });
                 text.Append(label);
             }
+            // The runtime's LinkLabel fails when it loses focus after its links changed.
+            if (page.Focused) Focus();
             page.Text = text.Append(Clean(html.Substring(last))).ToString();
             page.Links.Clear();
             foreach (var link in links) page.Links.Add(link);
